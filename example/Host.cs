@@ -62,7 +62,7 @@ namespace Example
             DynamicBone bone = transform.gameObject.GetComponent<DynamicBone>();
             Console.WriteLine(indent + transform.name
                 + (renderer ? ": " + renderer.material.name + ", " + renderer.material.shader.name + ", mesh " + (renderer.mesh ? renderer.mesh.name : "none") : "")
-                + (bone ? ": DynamicBone root " + bone.m_Root.name + " " + (bone.m_Damping, bone.m_Elasticity, bone.m_Stiffness, bone.m_FreezeAxis) : ""));
+                + (bone ? ": DynamicBone root " + bone.m_Root.name + ", damping/elasticity/stiffness/freeze axis " + (bone.m_Damping, bone.m_Elasticity, bone.m_Stiffness, bone.m_FreezeAxis) : ""));
             for (int i = 0; i < transform.childCount; i++)
             {
                 Print(transform.GetChild(i), indent + "  ");
