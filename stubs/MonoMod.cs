@@ -26,6 +26,8 @@ namespace MonoMod.RuntimeDetour.HookGen
     {
         private static readonly Harmony harmony = new Harmony("stubs.MonoMod");
         private static readonly Dictionary<MethodBase, Delegate> hooks = new Dictionary<MethodBase, Delegate>();
+        // each hooked method's orig delegate, built once when the method is patched
+        private static readonly Dictionary<MethodBase, Delegate> origs = new Dictionary<MethodBase, Delegate>();
 
         // set while orig calls the method itself, so that the prefix lets its body run
         [ThreadStatic]
@@ -35,6 +37,11 @@ namespace MonoMod.RuntimeDetour.HookGen
         {
             if (!hooks.ContainsKey(method))
             {
+                Type origType = hookDelegate.GetType().GetMethod("Invoke").GetParameters()[0].ParameterType;
+                ParameterExpression[] parameters = origType.GetMethod("Invoke").GetParameters().Select(p => Expression.Parameter(p.ParameterType)).ToArray();
+                Expression callOriginal = Expression.Call(typeof(HookEndpointManager).GetMethod(nameof(CallOriginal), BindingFlags.NonPublic | BindingFlags.Static),
+                    Expression.Constant(method, typeof(MethodBase)), Expression.NewArrayInit(typeof(object), parameters.Select(p => Expression.Convert(p, typeof(object)))));
+                origs[method] = Expression.Lambda(origType, callOriginal, parameters).Compile();
                 harmony.Patch(method, prefix: new HarmonyMethod(typeof(HookEndpointManager).GetMethod(nameof(Prefix), BindingFlags.NonPublic | BindingFlags.Static)));
             }
             hooks[method] = hookDelegate;
@@ -57,12 +64,7 @@ namespace MonoMod.RuntimeDetour.HookGen
                 passThrough = false;
                 return true;
             }
-            Type origType = hook.GetType().GetMethod("Invoke").GetParameters()[0].ParameterType;
-            ParameterExpression[] parameters = origType.GetMethod("Invoke").GetParameters().Select(p => Expression.Parameter(p.ParameterType)).ToArray();
-            Expression callOriginal = Expression.Call(typeof(HookEndpointManager).GetMethod(nameof(CallOriginal), BindingFlags.NonPublic | BindingFlags.Static),
-                Expression.Constant(__originalMethod, typeof(MethodBase)), Expression.NewArrayInit(typeof(object), parameters.Select(p => Expression.Convert(p, typeof(object)))));
-            Delegate orig = Expression.Lambda(origType, callOriginal, parameters).Compile();
-            hook.Method.Invoke(hook.Target, BindingFlags.DoNotWrapExceptions, null, new object[] { orig, __instance }.Concat(__args).ToArray(), null);
+            hook.Method.Invoke(hook.Target, BindingFlags.DoNotWrapExceptions, null, new object[] { origs[__originalMethod], __instance }.Concat(__args).ToArray(), null);
             return false;
         }
 
